@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace BelvaDor.Models;
+
+// Only the types listed here get serialization metadata from this context, so any new request or
+// response shape needs its own attribute. Each closed FfiRequest<T> and List<DisplayInfo> counts
+// as a separate type and must be listed on its own. Null properties are left out when writing, so
+// readers must treat a missing field as null.
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(DeviceItem))]
+[JsonSerializable(typeof(DevicesResponse))]
+[JsonSerializable(typeof(ChallengeResponse))]
+[JsonSerializable(typeof(RegisterDeviceRequest))]
+[JsonSerializable(typeof(RegisterDeviceResponse))]
+[JsonSerializable(typeof(SupportCodeResponse))]
+[JsonSerializable(typeof(RedeemSupportRequest))]
+[JsonSerializable(typeof(RedeemSupportResponse))]
+[JsonSerializable(typeof(PipeRequest))]
+[JsonSerializable(typeof(PipeResponse))]
+[JsonSerializable(typeof(SsoSession))]
+[JsonSerializable(typeof(TokenResponse))]
+[JsonSerializable(typeof(UserInfoResponse))]
+[JsonSerializable(typeof(DisplayInfo))]
+[JsonSerializable(typeof(List<DisplayInfo>))]
+[JsonSerializable(typeof(SignRegistrationParams))]
+[JsonSerializable(typeof(CompleteRegistrationParams))]
+[JsonSerializable(typeof(SetPinParams))]
+[JsonSerializable(typeof(SetLanDirectParams))]
+[JsonSerializable(typeof(ElevatedSetupPayload))]
+[JsonSerializable(typeof(RelhubManifest))]
+[JsonSerializable(typeof(RelhubCheckResponse))]
+[JsonSerializable(typeof(FfiRequest<RelhubManifest>))]
+[JsonSerializable(typeof(FfiRequest<FfiConnectParams>))]
+[JsonSerializable(typeof(ViewerIdentity))]
+[JsonSerializable(typeof(HostPairing))]
+[JsonSerializable(typeof(FfiRequest<SignViewerRegistration>))]
+[JsonSerializable(typeof(ViewerOverlay))]
+[JsonSerializable(typeof(FfiRequest<FfiSubmitPinParams>))]
+[JsonSerializable(typeof(FfiRequest<FfiPointerParams>))]
+[JsonSerializable(typeof(FfiRequest<FfiKeyParams>))]
+[JsonSerializable(typeof(FfiRequest<FfiSelectDisplayParams>))]
+public partial class AppJsonContext : JsonSerializerContext;

@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+using BelvaDor.Ffi;
+
+namespace BelvaDor.Models;
+
+// Only the types listed here get generated metadata, so a new message, and each new FfiRequest<T>
+// or List<T> shape, needs its own entry. Property names become camelCase on the wire, so renaming
+// a C# property changes the JSON field. Null properties are left out when writing, and fields
+// missing on read keep their default.
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(DeviceItem))]
+[JsonSerializable(typeof(DevicesResponse))]
+[JsonSerializable(typeof(ChallengeResponse))]
+[JsonSerializable(typeof(RegisterDeviceRequest))]
+[JsonSerializable(typeof(RegisterDeviceResponse))]
+[JsonSerializable(typeof(SupportCodeResponse))]
+[JsonSerializable(typeof(RedeemSupportRequest))]
+[JsonSerializable(typeof(RedeemSupportResponse))]
+[JsonSerializable(typeof(PipeRequest))]
+[JsonSerializable(typeof(PipeResponse))]
+[JsonSerializable(typeof(SsoSession))]
+[JsonSerializable(typeof(TokenResponse))]
+[JsonSerializable(typeof(UserInfoResponse))]
+[JsonSerializable(typeof(DisplayInfo))]
+[JsonSerializable(typeof(List<DisplayInfo>))]
+[JsonSerializable(typeof(SignRegistrationParams))]
+[JsonSerializable(typeof(CompleteRegistrationParams))]
+[JsonSerializable(typeof(SetPinParams))]
+[JsonSerializable(typeof(SetLanDirectParams))]
+[JsonSerializable(typeof(ElevatedSetupPayload))]
+[JsonSerializable(typeof(RelhubManifest))]
+[JsonSerializable(typeof(RelhubCheckResponse))]
+[JsonSerializable(typeof(FfiRequest<RelhubManifest>))]
+[JsonSerializable(typeof(FfiRequest<FfiConnectParams>))]
+[JsonSerializable(typeof(ViewerIdentity))]
+[JsonSerializable(typeof(HostPairing))]
+[JsonSerializable(typeof(FfiRequest<SignViewerRegistration>))]
+[JsonSerializable(typeof(ViewerOverlay))]
+[JsonSerializable(typeof(FfiRequest<FfiSubmitPinParams>))]
+[JsonSerializable(typeof(FfiRequest<FfiPointerParams>))]
+[JsonSerializable(typeof(FfiRequest<FfiKeyParams>))]
+[JsonSerializable(typeof(FfiRequest<FfiSelectDisplayParams>))]
+public partial class AppJsonContext : JsonSerializerContext;
