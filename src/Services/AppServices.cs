@@ -195,7 +195,7 @@ internal static class HostRelease
         using NativeBridge native = new();
         native.Initialize();
         UpdateService updates = new(native);
-        ReleaseUpdateInfo? latest = await updates.CheckPlatformAsync("windows-x64");
+        UpdateCheckResult? latest = await updates.CheckPlatformAsync("windows-x64", default);
         // Rejects a release older than the running build, or one that differs from the code the
         // caller confirmed.
         if (latest?.Manifest is null || latest.Manifest.VersionCode < UpdateService.CurrentVersionCode || expectedCode is not null && latest.Manifest.VersionCode != expectedCode) throw new InvalidOperationException("The stable release changed. Check for updates again.");
@@ -207,7 +207,7 @@ internal static class HostRelease
             string staging = Directory.CreateDirectory(Path.Combine(Root, $"staging-{Guid.NewGuid():N}")).FullName;
             try
             {
-                string archive = await updates.DownloadAndVerifyAsync(manifest, staging);
+                string archive = await updates.DownloadAndVerifyAsync(manifest, staging, default);
                 // The host service executable is part of the release; an incomplete unpack must not
                 // replace the running service.
                 System.IO.Compression.ZipFile.ExtractToDirectory(archive, staging);
@@ -270,6 +270,7 @@ public sealed partial class NativeBridge : IDisposable
     private bool _available;
 
     [DllImport(DllName)] private static extern int moonrd_init();
+    [DllImport(DllName)] private static extern IntPtr moonrd_call([MarshalAs(UnmanagedType.LPUTF8Str)] string requestJson);
     [DllImport(DllName)] private static extern IntPtr moonrd_next_event(uint timeoutMs);
     [DllImport(DllName)] private static extern void moonrd_free_str(IntPtr ptr);
     [DllImport(DllName)] private static extern void moonrd_shutdown();

@@ -40,6 +40,10 @@ public sealed class UpdateService
         return v is null ? 1 : Math.Max(1, v.Build > 0 ? v.Build : 1);
     }
 
+    public UpdateService(NativeBridge native) : this(native, new HttpClient())
+    {
+    }
+
     internal UpdateService(NativeBridge native, HttpClient http)
     {
         _native = native;

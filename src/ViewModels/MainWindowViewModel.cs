@@ -17,6 +17,7 @@ public class MainWindowViewModel : ViewModelBase
     // ── Sidebar registry ─────────────────────────────────────────────
     public IReadOnlyList<NavItem> NavItems { get; } =
     [
+        new NavItem("Home", IconKind.Home, () => new HomePage { DataContext = new HomePageViewModel() }),
         NavItem.Header(OnboardingText.For("REMOTE", "远程控制")),
         new NavItem(OnboardingText.Devices,  IconKind.Monitor, () => new DevicesPage { DataContext = new DevicesPageViewModel() }) { Tag = "devices" },
         new NavItem(OnboardingText.ThisPc,   IconKind.Server,  () => new HostPage    { DataContext = new HostPageViewModel() }),

@@ -1,0 +1,50 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using BelvaDor;
+
+namespace BelvaDor.Tests;
+
+/// <summary>One headless Avalonia session for the test run; UI work is dispatched onto its thread.</summary>
+internal static class Ui
+{
+    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(Ui));
+
+    /// <summary>The program's own App, on the headless platform.</summary>
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true }).UseLumen();
+
+    public static Task Run(Func<Task> body) => Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
+
+    public static Task Run(Action body) => Session.Dispatch(() => { body(); return true; }, CancellationToken.None);
+
+    /// <summary>Runs the dispatcher until the condition holds (or the time is up).</summary>
+    public static async Task<bool> WaitFor(Func<bool> condition, int milliseconds = 5000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline)
+                return false;
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        return true;
+    }
+
+    public static IEnumerable<T> Find<T>(Visual root) where T : Visual => root.GetVisualDescendants().OfType<T>();
+}
+
+internal static class TestEnvironment
+{
+    /// <summary>Keeps the program's saved session, keys and downloads out of the real home folder.</summary>
+    [ModuleInitializer]
+    internal static void Isolate()
+    {
+        // GetFolderPath answers "" for a folder that does not exist, so it is made first.
+        var home = Directory.CreateTempSubdirectory("belvador-tests-").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
+    }
+}
