@@ -10,11 +10,11 @@ namespace BelvaDor.Tests;
 /// <summary>One headless Avalonia session for the test run; UI work is dispatched onto its thread.</summary>
 internal static class Ui
 {
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(Ui));
+    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(Ui), AvaloniaTestIsolationLevel.PerAssembly);
 
     /// <summary>The program's own App, on the headless platform.</summary>
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true }).UseLumen();
+        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).UseLumen();
 
     public static Task Run(Func<Task> body) => Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
 
