@@ -6,7 +6,7 @@ set -euo pipefail
 root=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
 logs=${BELVADOR_STUB_LOGS:-${TMPDIR:-/tmp}/belvador-stubs}
 mkdir -p "$logs"
-for project in src/BelvaDor.csproj stubs/host-service/HostService.csproj; do
+for project in src/BelvaDor.csproj stubs/host-service/HostService.csproj stubs/server/Server.csproj; do
   dotnet build "$root/$project" -c Release -v q -nologo >&2
 done
 
@@ -27,9 +27,26 @@ start_stub() {
 }
 start_stub host-service "ready" "$root/stubs/host-service/bin/Release/net10.0/host-service"
 
+# The server and sign-in stand-in on a free loopback port, its state kept beside the program's.
+# Optional: BELVADOR_STUB_USER (the
+# account's name), BELVADOR_STUB_TOKEN_LIFETIME (seconds), and BELVADOR_STUB_PACKAGE with
+# BELVADOR_STUB_PACKAGE_CODE (a release package it offers, with its version code).
+data=${XDG_DATA_HOME:-$HOME/.local/share}
+server_args=(--port 0 --state "$data/belvador-stub-server/state.json" --user-name "${BELVADOR_STUB_USER:-Test User}")
+[ -n "${BELVADOR_STUB_TOKEN_LIFETIME:-}" ] && server_args+=(--token-lifetime "$BELVADOR_STUB_TOKEN_LIFETIME")
+[ -n "${BELVADOR_STUB_PACKAGE:-}" ] && server_args+=(--package "$BELVADOR_STUB_PACKAGE" --package-version-code "${BELVADOR_STUB_PACKAGE_CODE:-2}")
+start_stub server "listening on" dotnet "$root/stubs/server/bin/Release/net10.0/BelvaDor.StubServer.dll" "${server_args[@]}"
+server=$(grep -o 'http://127.0.0.1:[0-9]*' "$logs/server.out" | head -n 1)
+export BELVADOR_SERVER_URL=${BELVADOR_SERVER_URL:-$server}
+export BELVADOR_SSO_URL=${BELVADOR_SSO_URL:-$server}
+export BELVADOR_RELEASE_URL=${BELVADOR_RELEASE_URL:-$server}
+export BELVADOR_MIRROR_URL=${BELVADOR_MIRROR_URL:-$server/updates}
+# The system browser's stand-in (xdg-open) comes first.
+export PATH="$root/stubs/bin:$PATH"
+
 # The program keeps its session and downloads under the user's data folder, which .NET only
 # reports when it exists.
-mkdir -p "${XDG_DATA_HOME:-$HOME/.local/share}"
+mkdir -p "$data"
 app="$root/src/bin/Release/net10.0/BelvaDor"
 if [ -n "${DISPLAY:-}" ]; then
   "$app" "$@"

@@ -6,8 +6,8 @@ public static class AppConfig
     /// <summary>Default server address.</summary>
     public const string DefaultServerUrl = "https://remote.service.example";
 
-    /// <summary>SSO provider identity for this desktop product lane.</summary>
-    public const string SsoIssuer = "https://sso.service.example";
+    /// <summary>SSO provider identity for this desktop product lane (BELVADOR_SSO_URL overrides it).</summary>
+    public static readonly string SsoIssuer = Environment.GetEnvironmentVariable("BELVADOR_SSO_URL") ?? "https://sso.service.example";
 
     /// <summary>Stable desktop OAuth client id; no client secret.</summary>
     public const string DesktopClientId = "YOUR_DESKTOP_CLIENT_ID";
@@ -21,5 +21,5 @@ public static class AppConfig
     public const string ReleaseBaseUrl = "https://release.service.example/v1/apps/remote-desktop/windows-x64";
 
     /// <summary>Overridable at runtime (e.g. set before <see cref="AppServices.EnsureInitialized"/>).</summary>
-    public static string ServerUrl { get; set; } = DefaultServerUrl;
+    public static string ServerUrl { get; set; } = Environment.GetEnvironmentVariable("BELVADOR_SERVER_URL") ?? DefaultServerUrl;
 }

@@ -18,9 +18,9 @@ namespace BelvaDor.Services;
 /// </summary>
 public sealed class SsoService
 {
-    private const string SsoServer = "https://sso.auth-host.example";
-    private const string ClientId = "YOUR_CLIENT_ID";
-    private const string RemoteResource = "https://remote.auth-host.example";
+    private static string SsoServer => AppConfig.SsoIssuer;
+    private const string ClientId = AppConfig.DesktopClientId;
+    private const string RemoteResource = AppConfig.SsoResource;
 
     private readonly HttpClient _http;
     private readonly string _sessionPath;
@@ -173,7 +173,7 @@ public sealed class SsoService
         var authorize = $"{SsoServer}/oauth/authorize" +
             $"?response_type=code" +
             $"&client_id={Uri.EscapeDataString(ClientId)}&redirect_uri={Uri.EscapeDataString(redirectUri)}" +
-            $"&scope={Uri.EscapeDataString("openid profile offline_access")}" +
+            $"&scope={Uri.EscapeDataString(AppConfig.SsoScope)}" +
             $"&resource={Uri.EscapeDataString(RemoteResource)}" +
             $"&code_challenge={Uri.EscapeDataString(challenge)}&code_challenge_method=S256" +
             $"&dpop_jkt={Uri.EscapeDataString(dpopJkt)}&state={Uri.EscapeDataString(state)}";

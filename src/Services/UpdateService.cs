@@ -15,11 +15,11 @@ public sealed record UpdateCheckResult(
 
 public sealed class UpdateService
 {
-    // Primary release origin.
-    public const string RelhubBaseUrl = "https://release.updates.example";
+    // Primary release origin (BELVADOR_RELEASE_URL overrides it).
+    public static readonly string RelhubBaseUrl = Environment.GetEnvironmentVariable("BELVADOR_RELEASE_URL") ?? "https://release.updates.example";
     // Independent origin for the same signed release documents and
-    // package bytes. It is also the manual-download origin.
-    public const string MirrorBaseUrl = "https://mirror.updates.example/updates";
+    // package bytes. It is also the manual-download origin (BELVADOR_MIRROR_URL overrides it).
+    public static readonly string MirrorBaseUrl = Environment.GetEnvironmentVariable("BELVADOR_MIRROR_URL") ?? "https://mirror.updates.example/updates";
     public const string AppId = "belvador";
     public const string PatchPlatform = "windows-x64-patch";
     public const string FullPlatform = "windows-x64";
@@ -321,7 +321,7 @@ public sealed class UpdateService
             _ => "full package"
         };
         var message = isNewer
-            ? $"Update available: v{manifest.VersionName} (build {manifest.VersionCode}, {sizeMb:0.1} MB {kind})"
+            ? $"Update available: v{manifest.VersionName} (build {manifest.VersionCode}, {sizeMb:0.0} MB {kind})"
             : $"Up to date (v{manifest.VersionName}, build {CurrentVersionCode}).";
 
         return new UpdateCheckResult(isNewer, mandatory, manifest, message);

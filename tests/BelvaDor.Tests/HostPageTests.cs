@@ -44,23 +44,13 @@ public class HostPageTests
         }
     }
 
-    private static async Task Until(Func<bool> condition, int seconds = 10)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            await Task.Delay(25);
-        }
-    }
-
     [Fact]
     public async Task Status_ShowsTheServiceAndLiveCards_PollingFollowsIt_AndReportsItGone()
     {
         var host = new HostState();
         var service = new FakePipeService(ServicePipeClient.ProdPipeName, host.Handle);
         var vm = new HostPageViewModel();
-        await Until(() => vm.ServiceRunning && !vm.IsBusy);
+        await Ui.Until(() => vm.ServiceRunning && !vm.IsBusy);
         Assert.Equal("Host active (dev-1).", vm.StatusMessage);
         Assert.Equal(("running", "connected", "running"), (vm.EtStatus, vm.SignalStatus, vm.AgentStatus));
         Assert.Equal("office-pc", vm.HostName);
@@ -68,10 +58,10 @@ public class HostPageTests
         using var polling = new CancellationTokenSource();
         var poll = vm.PollNetworkAsync(polling.Token);
         host.EtState = "stopped";
-        await Until(() => vm.EtStatus == "stopped");
+        await Ui.Until(() => vm.EtStatus == "stopped");
 
         await service.DisposeAsync();
-        await Until(() => vm.EtStatus == "unavailable", 15);
+        await Ui.Until(() => vm.EtStatus == "unavailable", 15);
         Assert.Equal(("unavailable", "unavailable"), (vm.SignalStatus, vm.AgentStatus));
         await vm.RefreshStatusCommand.ExecuteAsync(null);
         Assert.False(vm.ServiceRunning);
@@ -86,7 +76,7 @@ public class HostPageTests
         var host = new HostState();
         await using var service = new FakePipeService(ServicePipeClient.ProdPipeName, host.Handle);
         var vm = new HostPageViewModel();
-        await Until(() => vm.ServiceRunning && !vm.IsBusy);
+        await Ui.Until(() => vm.ServiceRunning && !vm.IsBusy);
 
         vm.LanDirect = true;
         await vm.ToggleLanDirectCommand.ExecuteAsync(null);
@@ -107,7 +97,7 @@ public class HostPageTests
     {
         await using var service = new FakePipeService(ServicePipeClient.ProdPipeName, (_, _) => FakePipeService.Error("internal", "Service state is corrupt."));
         var vm = new HostPageViewModel();
-        await Until(() => !vm.IsBusy && vm.StatusMessage == "Service state is corrupt.");
+        await Ui.Until(() => !vm.IsBusy && vm.StatusMessage == "Service state is corrupt.");
         Assert.False(vm.ServiceRunning);
     }
 
@@ -116,7 +106,7 @@ public class HostPageTests
     {
         await using var service = new FakePipeService(ServicePipeClient.ProdPipeName, new HostState().Handle);
         var vm = new HostPageViewModel();
-        await Until(() => vm.ServiceRunning && !vm.IsBusy);
+        await Ui.Until(() => vm.ServiceRunning && !vm.IsBusy);
         var calls = service.Methods.Count;
         foreach (var pin in new[] { "12345", "1234567890123", "１２３４５６" })
         {

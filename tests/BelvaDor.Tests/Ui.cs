@@ -34,6 +34,17 @@ internal static class Ui
         return true;
     }
 
+    /// <summary>Waits, off the UI thread, until the condition holds; fails after the time is up.</summary>
+    public static async Task Until(Func<bool> condition, int seconds = 10)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Xunit.Assert.True(DateTime.UtcNow < deadline, "timed out");
+            await Task.Delay(25);
+        }
+    }
+
     public static IEnumerable<T> Find<T>(Visual root) where T : Visual => root.GetVisualDescendants().OfType<T>();
 }
 
@@ -45,6 +56,12 @@ internal static class TestEnvironment
     {
         // GetFolderPath answers "" for a folder that does not exist, so it is made first.
         var home = Directory.CreateTempSubdirectory("belvador-tests-").FullName;
+        Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
+        // The program reaches the test's server, and opens URLs with the system browser's stand-in.
+        Environment.SetEnvironmentVariable("BELVADOR_SERVER_URL", FakeServer.Url);
+        Environment.SetEnvironmentVariable("BELVADOR_SSO_URL", FakeServer.Url);
+        var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/bin"));
+        Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
     }
 }
