@@ -11,8 +11,9 @@ namespace BelvaDor.Tests;
 
 /// <summary>
 /// The server and sign-in provider in the test, on the loopback port that AppConfig is pointed at
-/// (BELVADOR_SERVER_URL and BELVADOR_SSO_URL, set before the program's types load). It checks
-/// PKCE, the DPoP key thumbprint and a server nonce, and keeps devices and support codes.
+/// (BELVADOR_SERVER_URL, BELVADOR_SSO_URL and the mirror's BELVADOR_MIRROR_URL, set before the
+/// program's types load). It checks PKCE, the DPoP key thumbprint and a server nonce, keeps devices
+/// and support codes, and serves the mirror's latest package.
 /// </summary>
 internal sealed class FakeServer
 {
@@ -22,6 +23,7 @@ internal sealed class FakeServer
     public static FakeServer Instance => Started.Value;
 
     public const string Nonce = "server-nonce";
+    public static readonly byte[] Package = Encoding.UTF8.GetBytes("release package");
     private readonly Dictionary<string, (string Challenge, string Jkt, string Redirect)> _codes = new();
     private readonly HashSet<string> _accessTokens = [];
     private readonly HashSet<string> _refreshTokens = [];
@@ -85,6 +87,13 @@ internal sealed class FakeServer
                 ctx.Response.Close();
                 return;
             }
+        }
+        else if (path == "/updates/v1/apps/belvador/windows-x64/latest/download")
+        {
+            ctx.Response.AddHeader("Content-Disposition", "attachment; filename=\"belvador-0.1.5-windows-x64.zip\"");
+            ctx.Response.OutputStream.Write(Package);
+            ctx.Response.Close();
+            return;
         }
         else if (path == "/oauth/token")
         {

@@ -89,12 +89,12 @@ public class RemoteSessionTests
     public Task Input_ReachesTheHost_OnlyWhileConnected() => Ui.Run(async () =>
     {
         using var host = new FakeHost();
-        AppServices.EnsureInitialized();
-        var early = new RemoteSessionViewModel("office", host.Address, FakeHost.Key);
-        Assert.False(early.SendKey(4, true));
-        early.SendPointer(100, 100, 1, true, 0, 0);
-
         var vm = await Connected(host);
+        // A view with no connection of its own sends nothing, though the engine has a live session.
+        var idle = new RemoteSessionViewModel("office", host.Address, FakeHost.Key);
+        Assert.False(idle.SendKey(4, true));
+        idle.SendPointer(100, 100, 1, true, 0, 0);
+
         vm.SendPointer(32768, 16384, 1, true, 0, 0);
         Assert.True(vm.SendKey(4, true));
         Assert.True(vm.SendText("héllo"));
@@ -102,7 +102,7 @@ public class RemoteSessionTests
         var pointer = host.OfType("pointer").Single();
         Assert.Equal((1, 32768, 16384, true), ((int)pointer["displayId"]!, (int)pointer["x"]!, (int)pointer["y"]!, (bool)pointer["pressed"]!));
         Assert.Equal("héllo", (string?)host.OfType("key").Last()["text"]);
-        early.Dispose();
+        idle.Dispose();
         vm.Dispose();
     });
 

@@ -225,4 +225,14 @@ public class ServerJobsTests
         Assert.Equal("Signed in as Ada Lovelace", vm.UserDisplayName);
         window.Close();
     });
+
+    [Fact]
+    public async Task DownloadInBrowser_FetchesTheLatestPackageFromTheMirror()
+    {
+        _ = FakeServer.Instance;
+        var saved = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "Downloads", "belvador-0.1.5-windows-x64.zip");
+        new SettingsPageViewModel().OpenBrowserDownloadCommand.Execute(null);
+        await Ui.Until(() => File.Exists(saved) && new FileInfo(saved).Length == FakeServer.Package.Length);
+        Assert.Equal(FakeServer.Package, await File.ReadAllBytesAsync(saved));
+    }
 }

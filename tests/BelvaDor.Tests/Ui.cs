@@ -61,6 +61,7 @@ internal static class TestEnvironment
         // The program reaches the test's server, and opens URLs with the system browser's stand-in.
         Environment.SetEnvironmentVariable("BELVADOR_SERVER_URL", FakeServer.Url);
         Environment.SetEnvironmentVariable("BELVADOR_SSO_URL", FakeServer.Url);
+        Environment.SetEnvironmentVariable("BELVADOR_MIRROR_URL", FakeServer.Url + "/updates");
         var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/bin"));
         Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
     }
