@@ -144,8 +144,8 @@ public class RemoteSessionTests
         var onEvent = typeof(RemoteSessionViewModel).GetMethod("OnNativeEvent", BindingFlags.NonPublic | BindingFlags.Instance)!;
         using (var stale = JsonDocument.Parse("""{"type":"disconnected","reason":"closed","clientSessionId":"an-earlier-session"}"""))
             onEvent.Invoke(vm, [stale]);
-        await Task.Delay(100);
-        Assert.True(await Ui.WaitFor(() => true));
+        // The handler posts its work to the UI thread; run it before looking.
+        Dispatcher.UIThread.RunJobs();
         Assert.True(vm.InputEnabled);
         Assert.Equal("Connected · video active", vm.ConnectionState);
         vm.Dispose();

@@ -19,7 +19,7 @@ public class ShellTests
         Ui.Find<Button>(window).Single(b => b.Classes.Contains("nav") && (string?)b.Content == title);
 
     [Fact]
-    public Task MainWindow_ShowsTheSidebar_AndEachItemOpensItsPage() => Ui.Run(async () =>
+    public Task MainWindow_ShowsTheSidebar_AndEachItemOpensItsPage() => Ui.Run(() =>
     {
         var window = new MainWindow { DataContext = new MainWindowViewModel() };
         window.Show();
@@ -44,7 +44,6 @@ public class ShellTests
         Assert.IsType<DevicesPage>(shell.CurrentPage);
         Assert.False(shell.Navigate("nowhere"));
         window.Close();
-        await Task.CompletedTask;
     });
 
     [Fact]
