@@ -136,7 +136,7 @@ public sealed class ServicePipeClient
         {
             UseShellExecute = false,
             CreateNoWindow = true,
-        });
+        })?.Dispose();
 
         var devAgent = Path.Combine(AppContext.BaseDirectory, "moonrd-agent.exe");
         if (File.Exists(devAgent))
@@ -145,7 +145,7 @@ public sealed class ServicePipeClient
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
-            });
+            })?.Dispose();
         }
 
         // Polls 20 × 200 ms, about 4 s, plus up to 1.5 s of connect timeout per pipe on each

@@ -273,13 +273,13 @@ public sealed partial class HostPageViewModel : ViewModelBase
         {
             // Sends the current LanDirect value. The refresh that follows reloads it from the
             // service, so a failed call does not leave the toggle showing a state the service
-            // lacks.
+            // lacks; on failure it keeps the service's error on screen.
             var resp = await AppServices.Pipe.CallAsync("set_lan_direct",
                 JsonSerializer.Serialize(new SetLanDirectParams(LanDirect), AppJsonContext.Default.SetLanDirectParams));
             StatusMessage = resp.Ok
                 ? "LAN direct " + (LanDirect ? "enabled" : "disabled") + "."
                 : (resp.Error?.Message ?? "Failed.");
-            await RefreshStatusAsync();
+            await RefreshStatusCoreAsync(preserveMessage: !resp.Ok);
         }
         catch (Exception ex) { StatusMessage = "Failed: " + ex.Message; }
         finally { IsBusy = false; }
@@ -318,7 +318,7 @@ public sealed partial class HostPageViewModel : ViewModelBase
         {
             var resp = await AppServices.Pipe.CallAsync("unregister", null);
             StatusMessage = resp.Ok ? "Host unregistered." : (resp.Error?.Message ?? "Unregister failed.");
-            await RefreshStatusAsync();
+            await RefreshStatusCoreAsync(preserveMessage: !resp.Ok);
         }
         catch (Exception ex) { StatusMessage = "Unregister failed: " + ex.Message; }
         finally { IsBusy = false; }

@@ -15,6 +15,7 @@ public class HostPageTests
     {
         public bool Registered = true;
         public bool LanDirect;
+        public bool Refuse;
         public string EtState = "running";
 
         public JsonNode Handle(string method, JsonElement? parameters)
@@ -32,6 +33,8 @@ public class HostPageTests
                             ["network"] = new JsonObject { ["et"] = new JsonObject { ["state"] = EtState }, ["signal"] = new JsonObject { ["state"] = "connected" } },
                         },
                     });
+                case "set_lan_direct" or "unregister" when Refuse:
+                    return FakePipeService.Error("internal", "Refused by the service.");
                 case "set_lan_direct":
                     LanDirect = parameters!.Value.GetProperty("enabled").GetBoolean();
                     return FakePipeService.Ok();
@@ -71,7 +74,7 @@ public class HostPageTests
     }
 
     [Fact]
-    public async Task LanDirectToggle_And_Unregister_ReachTheService()
+    public async Task LanDirectToggle_And_Unregister_ReachTheService_AndShowItsRefusal()
     {
         var host = new HostState();
         await using var service = new FakePipeService(ServicePipeClient.ProdPipeName, host.Handle);
@@ -85,6 +88,17 @@ public class HostPageTests
         vm.LanDirect = false;
         await vm.ToggleLanDirectCommand.ExecuteAsync(null);
         Assert.False(host.LanDirect);
+
+        host.Refuse = true;
+        vm.LanDirect = true;
+        await vm.ToggleLanDirectCommand.ExecuteAsync(null);
+        Assert.False(vm.LanDirect);
+        Assert.Equal("Refused by the service.", vm.StatusMessage);
+        vm.StatusMessage = "";
+        await vm.UnregisterCommand.ExecuteAsync(null);
+        Assert.True(vm.IsRegistered);
+        Assert.Equal("Refused by the service.", vm.StatusMessage);
+        host.Refuse = false;
 
         await vm.UnregisterCommand.ExecuteAsync(null);
         Assert.False(host.Registered);
