@@ -33,13 +33,13 @@ internal static class DeviceConnection
         try
         {
             PipeResponse status = await AppServices.Pipe.CallAsync("status", null, ct);
-            JsonElement current;
+            JsonElement rpcPort;
             // The target is this machine's own host when the local service reports the same device
             // id and public key; the connection then goes to loopback.
-            if (status.Ok && status.Result is { } status0 && status0.GetProperty("deviceId").GetString() == target.Id && status0.GetProperty("publicKey").GetString() == target.PublicKey) local = true;
+            if (status.Ok && status.Result is { } result && result.GetProperty("deviceId").GetString() == target.Id && result.GetProperty("publicKey").GetString() == target.PublicKey) local = true;
             // An existing virtual-network RPC port is reused only when the local service is signed
             // in as the same user against the same server.
-            if (!local && status.Result is { } info && info.GetProperty("userSub").GetString() == session.UserSub && info.GetProperty("serverUrl").GetString()?.TrimEnd('/') == server && info.GetProperty("live").GetProperty("network").GetProperty("et").TryGetProperty("rpcPort", out current) && current.TryGetUInt16(out ushort port) && port > 0) rpc = port;
+            if (!local && status.Result is { } info && info.GetProperty("userSub").GetString() == session.UserSub && info.GetProperty("serverUrl").GetString()?.TrimEnd('/') == server && info.GetProperty("live").GetProperty("network").GetProperty("et").TryGetProperty("rpcPort", out rpcPort) && rpcPort.TryGetUInt16(out ushort port) && port > 0) rpc = port;
         }
         catch (IOException) { }
         ViewerOverlay? credential = null;

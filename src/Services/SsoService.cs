@@ -132,8 +132,8 @@ public sealed class SsoService
             // Owned by the caller once returned; each caller disposes it (using).
             var resp = await _http.SendAsync(req, ct);
             if (resp.StatusCode == HttpStatusCode.BadRequest &&
-                resp.Headers.TryGetValues("DPoP-Nonce", out var nh) &&
-                nh.FirstOrDefault() is { Length: > 0 } fresh && attempt == 0)
+                resp.Headers.TryGetValues("DPoP-Nonce", out var nonceHeaders) &&
+                nonceHeaders.FirstOrDefault() is { Length: > 0 } fresh && attempt == 0)
             {
                 nonce = fresh;
                 resp.Dispose();
@@ -437,9 +437,9 @@ public sealed class SsoService
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         using var resp = await _http.SendAsync(req, ct);
         resp.EnsureSuccessStatusCode();
-        var ui = JsonSerializer.Deserialize(await resp.Content.ReadAsStringAsync(ct), AppJsonContext.Default.UserInfoResponse)
+        var userInfo = JsonSerializer.Deserialize(await resp.Content.ReadAsStringAsync(ct), AppJsonContext.Default.UserInfoResponse)
                  ?? throw new InvalidOperationException("Empty userinfo response.");
-        return (ui.Sub, ui.Name ?? ui.PreferredUsername ?? ui.Sub);
+        return (userInfo.Sub, userInfo.Name ?? userInfo.PreferredUsername ?? userInfo.Sub);
     }
 
     private void Persist(SsoSession session)

@@ -24,7 +24,7 @@ public sealed partial class DevicesPageViewModel : ViewModelBase
     [ObservableProperty] private string _lanHostKey = string.Empty;
     [ObservableProperty] private string _deviceSearch = string.Empty;
     private readonly List<DeviceItem> _devices = new();
-    private RemoteSessionWindow? _session;
+    private RemoteSessionWindow? _sessionWindow;
     /// <summary>
     /// The query is re-run on each enumeration. A search that is blank or only whitespace trims to
     /// empty and matches every device.
@@ -155,11 +155,11 @@ public sealed partial class DevicesPageViewModel : ViewModelBase
     {
         // Only one session window stays open. The previous one is closed before the field is
         // reassigned.
-        _session?.Close();
-        _session = new RemoteSessionWindow { DataContext = model };
+        _sessionWindow?.Close();
+        _sessionWindow = new RemoteSessionWindow { DataContext = model };
         // Clears the reference so a window the user already closed is not closed again.
-        _session.Closed += (_, _) => _session = null;
-        _session.Show();
+        _sessionWindow.Closed += (_, _) => _sessionWindow = null;
+        _sessionWindow.Show();
     }
 
     [RelayCommand]

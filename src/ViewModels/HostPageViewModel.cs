@@ -168,8 +168,8 @@ public sealed partial class HostPageViewModel : ViewModelBase
             await AppServices.Pipe.EnsureServiceRunningAsync();
 
             var challenge = await AppServices.Api.RequestChallengeAsync();
-            var signePayload = JsonSerializer.Serialize(new SignRegistrationParams(challenge.Nonce, session.UserSub, "host"), AppJsonContext.Default.SignRegistrationParams);
-            var signed = await AppServices.Pipe.CallAsync("sign_registration", signePayload);
+            var signPayload = JsonSerializer.Serialize(new SignRegistrationParams(challenge.Nonce, session.UserSub, "host"), AppJsonContext.Default.SignRegistrationParams);
+            var signed = await AppServices.Pipe.CallAsync("sign_registration", signPayload);
             if (!signed.Ok)
             {
                 // A "forbidden" refusal leads to a single elevated run that does the whole setup

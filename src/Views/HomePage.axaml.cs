@@ -17,7 +17,7 @@ public partial class HomePage : UserControl
     public HomePage()
     {
         // Loads the markup; its compiled bindings expect the DataContext to be a
-        // MainWindowViewModel.
+        // HomePageViewModel.
         InitializeComponent();
     }
 }
