@@ -110,7 +110,7 @@ internal static class DeviceConnection
         using JsonDocument ticket = JsonDocument.Parse(await ticketResponse.Content.ReadAsStringAsync(ct));
         // The WebSocket scheme follows the HTTP base address: https maps to wss, anything else to
         // ws.
-        UriBuilder builder = new(new Uri(http!.BaseAddress!, "v1/signal"))
+        UriBuilder builder = new(new Uri(http.BaseAddress!, "v1/signal"))
         {
             Scheme = http.BaseAddress!.Scheme == Uri.UriSchemeHttps ? "wss" : "ws",
             Query = "ticket=" + Uri.EscapeDataString(ticket.RootElement.GetProperty("ticket").GetString()!)
@@ -153,7 +153,7 @@ internal static class HostRelease
 {
     private static readonly string ProductRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "BelvaDor");
     private static readonly string Root = Path.Combine(ProductRoot, "releases");
-    private static string DirectoryFor(long code) => Path.Combine(Root, code.ToString(System.Globalization.CultureInfo.InvariantCulture));
+    private static string DirectoryFor(long code) => Path.Combine(Root, code.ToString(CultureInfo.InvariantCulture));
     internal static string AppFor(long code) => Path.Combine(DirectoryFor(code), "BelvaDor.exe");
     private static string? ServiceCommand
     {
@@ -195,7 +195,7 @@ internal static class HostRelease
         using NativeBridge native = new();
         native.Initialize();
         UpdateService updates = new(native);
-        UpdateCheckResult? latest = await updates.CheckPlatformAsync("windows-x64", default);
+        UpdateCheckResult? latest = await updates.CheckPlatformAsync(UpdateService.FullPlatform, default);
         // Rejects a release older than the running build, or one that differs from the code the
         // caller confirmed.
         if (latest?.Manifest is null || latest.Manifest.VersionCode < UpdateService.CurrentVersionCode || expectedCode is not null && latest.Manifest.VersionCode != expectedCode) throw new InvalidOperationException("The stable release changed. Check for updates again.");
@@ -366,7 +366,7 @@ public static class OnboardingText
     /// <summary>
     /// Every zh culture gets Chinese; all others get English.
     /// </summary>
-    public static bool IsChinese => System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "zh";
+    public static bool IsChinese => CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "zh";
     public static string For(string english, string chinese) => IsChinese ? chinese : english;
     public static string Devices => For("Devices", "设备");
     public static string ThisPc => For("This PC", "本机被控");

@@ -23,7 +23,7 @@ public sealed class ServicePipeClient
         // Installed builds talk only to the production pipe. Other builds try production first,
         // then fall back to the dev pipe.
         return CallAsync(
-            HostRelease.IsInstalled ? ([ProdPipeName]) : ([ProdPipeName, DevPipeName]),
+            HostRelease.IsInstalled ? [ProdPipeName] : [ProdPipeName, DevPipeName],
             method,
             paramsJson,
             ct);
@@ -93,7 +93,7 @@ public sealed class ServicePipeClient
             if (!string.IsNullOrWhiteSpace(paramsJson))
             {
                 wr.WritePropertyName("params");
-                using var doc = JsonDocument.Parse(paramsJson!);
+                using var doc = JsonDocument.Parse(paramsJson);
                 doc.RootElement.WriteTo(wr);
             }
             wr.WriteEndObject();

@@ -488,7 +488,7 @@ public sealed class SsoService
         FileStream? stream = null;
         // Another instance is writing one small session file. Do not refresh with a
         // stale in-memory rotating refresh token while this lock is held.
-        var elapsed = System.Diagnostics.Stopwatch.StartNew();
+        var elapsed = Stopwatch.StartNew();
         while (stream is null)
         {
             ct.ThrowIfCancellationRequested();

@@ -176,7 +176,7 @@ public sealed class UpdateService
             delta is { UpdateAvailable: true,
                        Manifest.VersionCode: var targetCode } target &&
             targetCode == fullManifest.VersionCode &&
-            target.Manifest!.Size < fullManifest.Size)
+            target.Manifest.Size < fullManifest.Size)
             return target with
             {
                 Mandatory = full.Mandatory,

@@ -106,8 +106,8 @@ public partial class SettingsPageViewModel : ViewModelBase
     {
         // Managed host builds get the setup package. Other builds get the plain archive.
         var platform = HostRelease.IsManagedApp(UpdateService.CurrentVersionCode)
-            ? "windows-x64-setup"
-            : "windows-x64";
+            ? UpdateService.SetupPlatform
+            : UpdateService.FullPlatform;
         // A manifest is passed only when the last check offered an update.
         var manifest = CanInstallUpdate ? _pendingManifest : null;
         var url = UpdateService.BrowserDownloadUrl(platform, manifest);
@@ -141,7 +141,7 @@ public partial class SettingsPageViewModel : ViewModelBase
         {
             // Full or delta setup packages for this build go through the installer. The app then
             // exits so the installer can replace its files.
-            if (manifest.Platform == "windows-x64-setup" ||
+            if (manifest.Platform == UpdateService.SetupPlatform ||
                 manifest.Platform == UpdateService.SetupDeltaPlatform(UpdateService.CurrentVersionCode))
             {
                 await AppServices.Updates.LaunchInstallerAsync(manifest);

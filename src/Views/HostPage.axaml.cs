@@ -22,7 +22,7 @@ public partial class HostPage : UserControl
             if (DataContext is not HostPageViewModel vm || polling is not null)
                 return;
             polling = new CancellationTokenSource();
-            vm.PollNetworkAsync(polling.Token);
+            _ = vm.PollNetworkAsync(polling.Token);
         };
         Unloaded += (_, _) =>
         {
